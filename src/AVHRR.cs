@@ -63,9 +63,8 @@ namespace Dorranor.MetSat
 
             foreach (DataRow row in filenameTable.Rows)
             {
-                // Every row gets the same empty id, so all files fall into one satellite list and
-                // every group name starts with "-".
-                string SatIntDesId = "";
+                // The satellite comes from the file name, so each satellite's passes group apart.
+                string SatIntDesId = (String)row["SatId"];
 
                 row["SatIntDesId"] = SatIntDesId;
 
@@ -119,7 +118,7 @@ namespace Dorranor.MetSat
                         }
                     }
 
-                    // For example, the third group of an empty id is "-0002".
+                    // For example, the third group of noaa19 is "noaa19-0002".
                     groupName = SatIntDesId + "-" + index.ToString("0000");
 
                     row["Group"] = groupName;
@@ -450,11 +449,10 @@ namespace Dorranor.MetSat
                     byte G = data[1][i];
                     byte R = data[3][i];
 
-                    // The R value is written at the first byte, the position GDI+ 24bpp uses for
-                    // blue, so the channel order of this buffer depends on Bitmaps' handling.
-                    imageData[(i * 3) + 0] = R;
+                    // GDI+ 24bpp keeps each pixel as blue, green, red.
+                    imageData[(i * 3) + 0] = B;
                     imageData[(i * 3) + 1] = G;
-                    imageData[(i * 3) + 2] = B;
+                    imageData[(i * 3) + 2] = R;
                 }
 
                 Bitmaps.WriteBitmapData(bitmap, imageData, pixelFormat);

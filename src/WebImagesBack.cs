@@ -30,7 +30,7 @@ namespace Dorranor.MetSat
         /// </summary>
         public static int _DaysBack = 14;
 
-        public static string _LogoFilename = @"C:\ProgramData\DorranorV1\Data\MetSat\DorranorLogo40mm300dpi.png";
+        public static string _LogoFilename = Config.Get("MetSatWeb.Logo");
 
         /// <summary>
         /// Queues CleanUp ahead of the day-sheet jobs, by method name, to run on this same machine.
@@ -300,8 +300,8 @@ namespace Dorranor.MetSat
 
         /// <summary>
         /// For each listed hour of each day, makes a stamped full-size image, a JPEG and
-        /// thumbnails. A failure is logged and the loop goes on to the next hour. The count is
-        /// never incremented, so the method always returns 0.
+        /// thumbnails. A failure is logged and the loop goes on to the next hour. Returns the
+        /// number of images made.
         /// </summary>
         public static int FalseColourBitmap(string targetDirectory, string productId, string fullText, bool cropHrv, bool indian)
         {
@@ -390,6 +390,8 @@ namespace Dorranor.MetSat
                                 File.SetLastWriteTime(thumbTarget, captureHour);
 
                                 SaveTumbnailsFromBitmap(pgmTemporay, captureHour);
+
+                                count++;
                             }
                             catch (Exception e)
                             {
@@ -485,7 +487,7 @@ namespace Dorranor.MetSat
 
         /// <summary>
         /// Stamps every 3-hourly image of one channel with the logo and its time, then writes the
-        /// JPEG and thumbnails. Returns 0.
+        /// JPEG and thumbnails. Returns the number of images made.
         /// </summary>
         public static int ChannelBitmap(string targetDirectory, string productId, string channel, string fullText)
         {
@@ -541,6 +543,8 @@ namespace Dorranor.MetSat
                             SaveTumbnailsFromBitmap(pgmTemporary, captureHour);
 
                             File.Delete(pgmTemporary);
+
+                            count++;
 
                             if (_TestMode)
                                 return count;
