@@ -1,5 +1,7 @@
 using System;
 using System.Drawing;
+using System.IO;
+using System.Text;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
@@ -115,8 +117,66 @@ namespace Dorranor.Drawing
                     graphics.DrawImage(source, new Rectangle(0, 0, size.Width, size.Height), sourceRectangle, GraphicsUnit.Pixel);
                 }
 
-                target.Save(Files.PlatformPath(targetFilename), format);
+                Save(target, targetFilename, format);
             }
+        }
+
+        /// <summary>
+        /// Saves the bitmap; a PNG keeps its dpi in a pHYs chunk, which libgdiplus does not write.
+        /// </summary>
+        internal static void Save(Bitmap bitmap, string filename, ImageFormat format)
+        {
+            filename = Files.PlatformPath(filename);
+
+            if (!format.Equals(ImageFormat.Png))
+            {
+                bitmap.Save(filename, format);
+                return;
+            }
+
+            byte[] png;
+            using (MemoryStream stream = new MemoryStream())
+            {
+                bitmap.Save(stream, format);
+                png = stream.ToArray();
+            }
+
+            // Signature (8) and IHDR (4 length, 4 type, 13 data, 4 CRC) come first.
+            const int afterHeader = 33;
+            uint pixelsPerMetre = (uint)Math.Round(bitmap.HorizontalResolution / 0.0254);
+
+            byte[] chunk = new byte[21];
+            WriteBigEndian(chunk, 0, 9);
+            Encoding.ASCII.GetBytes("pHYs", 0, 4, chunk, 4);
+            WriteBigEndian(chunk, 8, pixelsPerMetre);
+            WriteBigEndian(chunk, 12, pixelsPerMetre);
+            chunk[16] = 1; // the unit is the metre
+            WriteBigEndian(chunk, 17, Crc32(chunk, 4, 13));
+
+            using (FileStream file = File.Create(filename))
+            {
+                file.Write(png, 0, afterHeader);
+                file.Write(chunk, 0, chunk.Length);
+                file.Write(png, afterHeader, png.Length - afterHeader);
+            }
+        }
+
+        private static void WriteBigEndian(byte[] data, int offset, uint value)
+        {
+            for (int i = 0; i < 4; i++)
+                data[offset + i] = (byte)(value >> (24 - 8 * i));
+        }
+
+        private static uint Crc32(byte[] data, int offset, int count)
+        {
+            uint crc = 0xFFFFFFFF;
+            for (int i = offset; i < offset + count; i++)
+            {
+                crc ^= data[i];
+                for (int bit = 0; bit < 8; bit++)
+                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
+            }
+            return ~crc;
         }
     }
 }

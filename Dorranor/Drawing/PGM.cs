@@ -39,7 +39,7 @@ namespace Dorranor.Drawing
                     Array.Copy(data, position + y * width, pixels, y * stride, width);
 
                 Bitmaps.WriteBitmapData(bitmap, pixels, PixelFormat.Format8bppIndexed);
-                bitmap.Save(Files.PlatformPath(targetFilename), format);
+                Bitmaps.Save(bitmap, targetFilename, format);
             }
         }
 

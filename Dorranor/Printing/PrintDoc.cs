@@ -16,7 +16,7 @@ namespace Dorranor.Printing
         private class Item
         {
             public int Layer;
-            public Action<Graphics> Draw;
+            public Action<Graphics, float> Draw;
         }
 
         private readonly List<Item> _Items = new List<Item>();
@@ -62,25 +62,25 @@ namespace Dorranor.Printing
         /// </summary>
         public void Text(string text, string font, float x, float y)
         {
-            Add(0, graphics =>
+            Add(0, (graphics, scale) =>
             {
                 using (Font f = ParseFont(font))
                 {
-                    graphics.DrawString(text, f, Brushes.Black, x, y);
+                    graphics.DrawString(text, f, Brushes.Black, x * scale, y * scale);
                 }
             });
         }
 
         public void TextBox(string text, string font, float x, float y, float width, float height, Color colour, StringAlignment alignment)
         {
-            Add(0, graphics =>
+            Add(0, (graphics, scale) =>
             {
                 using (Font f = ParseFont(font))
                 using (SolidBrush brush = new SolidBrush(colour))
                 using (StringFormat format = new StringFormat())
                 {
                     format.Alignment = alignment;
-                    graphics.DrawString(text, f, brush, new RectangleF(x, y, width, height), format);
+                    graphics.DrawString(text, f, brush, new RectangleF(x * scale, y * scale, width * scale, height * scale), format);
                 }
             });
         }
@@ -105,51 +105,52 @@ namespace Dorranor.Printing
         /// </summary>
         public void Rectangle(float x, float y, float width, float height, float lineWidth, Color lineColour, Color fillColour)
         {
-            Add(0, graphics =>
+            Add(0, (graphics, scale) =>
             {
                 if (fillColour != Color.Empty)
                 {
                     using (SolidBrush brush = new SolidBrush(fillColour))
                     {
-                        graphics.FillRectangle(brush, x, y, width, height);
+                        graphics.FillRectangle(brush, x * scale, y * scale, width * scale, height * scale);
                     }
                 }
 
                 if (lineColour != Color.Empty && lineWidth > 0)
                 {
-                    using (Pen pen = new Pen(lineColour, lineWidth * 25.4F / 72F))
+                    using (Pen pen = new Pen(lineColour, lineWidth * 25.4F / 72F * scale))
                     {
-                        graphics.DrawRectangle(pen, x, y, width, height);
+                        graphics.DrawRectangle(pen, x * scale, y * scale, width * scale, height * scale);
                     }
                 }
             });
         }
 
         /// <summary>
-        /// Draws the page on a graphics whose unit is the millimetre.
+        /// Draws the page on a graphics in pixels, at the given pixels per millimetre. (libgdiplus
+        /// places text boxes wrongly on a graphics measured in millimetres.)
         /// </summary>
-        internal void Render(Graphics graphics)
+        internal void Render(Graphics graphics, float pixelsPerMillimetre)
         {
             List<Item> items = new List<Item>(_Items);
             // A stable order: by layer, then as added.
             items.Sort((a, b) => a.Layer != b.Layer ? a.Layer.CompareTo(b.Layer) : _Items.IndexOf(a).CompareTo(_Items.IndexOf(b)));
 
             foreach (Item item in items)
-                item.Draw(graphics);
+                item.Draw(graphics, pixelsPerMillimetre);
         }
 
         private void AddImage(string imageFilename, float x, float y, float width, float height, int layer)
         {
-            Add(layer, graphics =>
+            Add(layer, (graphics, scale) =>
             {
                 using (Image image = Image.FromFile(Files.PlatformPath(imageFilename)))
                 {
-                    graphics.DrawImage(image, new RectangleF(x, y, width, height));
+                    graphics.DrawImage(image, new RectangleF(x * scale, y * scale, width * scale, height * scale));
                 }
             });
         }
 
-        private void Add(int layer, Action<Graphics> draw)
+        private void Add(int layer, Action<Graphics, float> draw)
         {
             _Items.Add(new Item { Layer = layer, Draw = draw });
         }

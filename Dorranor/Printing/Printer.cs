@@ -4,6 +4,7 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
+using Dorranor.Drawing;
 using Dorranor.Io;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
@@ -79,15 +80,14 @@ namespace Dorranor.Printing
                 using (Graphics graphics = Graphics.FromImage(bitmap))
                 {
                     graphics.Clear(Color.White);
-                    graphics.PageUnit = GraphicsUnit.Millimeter;
                     graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
                     graphics.SmoothingMode = SmoothingMode.AntiAlias;
-                    doc.Render(graphics);
+                    doc.Render(graphics, dpi / 25.4F);
                 }
 
                 string extention = Path.GetExtension(filename).ToLowerInvariant();
                 ImageFormat format = extention == ".png" ? ImageFormat.Png : extention == ".bmp" ? ImageFormat.Bmp : ImageFormat.Jpeg;
-                bitmap.Save(filename, format);
+                Bitmaps.Save(bitmap, filename, format);
             }
         }
     }
