@@ -13,7 +13,8 @@ namespace Dorranor.Drawing
         /// </summary>
         public byte[] Get(string name)
         {
-            string folder = Path.GetDirectoryName(typeof(ACT).Assembly.Location);
+            // CodeBase, not Location: a test host may run a shadow copy of the assembly.
+            string folder = Path.GetDirectoryName(new Uri(typeof(ACT).Assembly.CodeBase).LocalPath);
             byte[] data = File.ReadAllBytes(Path.Combine(Path.Combine(folder, "Palettes"), name + ".act"));
 
             byte[] rgb = new byte[768];
