@@ -33,7 +33,7 @@ namespace Dorranor.Io
                 }
                 else
                 {
-                    size = type == typeof(byte) ? 1 : System.Runtime.InteropServices.Marshal.SizeOf(type);
+                    size = System.Runtime.InteropServices.Marshal.SizeOf(type);
                     byte[] bytes = ReadBytes(reader, size);
                     if (bigEndian != !BitConverter.IsLittleEndian)
                         Array.Reverse(bytes);

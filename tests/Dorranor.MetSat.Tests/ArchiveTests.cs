@@ -57,6 +57,10 @@ namespace Dorranor.MetSat.Tests
             Assert.Equal("S_HSAF_03", ProductIdentify.DetermineProduct("S-HSAF-h03_20261210.bz2"));
             Assert.Equal("", ProductIdentify.DetermineProduct(Make.Name("H", "GOES16", "GOES16", "IR_108", "000001", Time)));
 
+            // L- and H- names lose their date before matching; other names do not.
+            Assert.Equal("EO_EUM_DAT_MSG_HRSEVIRI", ProductIdentify.DetermineProduct(Make.Name("H", "MSG4", "MSG4", "IR_108", "000001", new DateTime(2099, 1, 1))));
+            Assert.Equal("TEST_OVERLAP", ProductIdentify.DetermineProduct("other-209901010000"));
+
             // MSG1 names match both the 0 degree pattern and the test's overlapping one.
             ApplicationException exception = Assert.Throws<ApplicationException>(() => ProductIdentify.DetermineProduct(Make.Name("H", "MSG1", "MSG1", "IR_108", "000001", Time)));
             Assert.StartsWith("Multiple match", exception.Message);

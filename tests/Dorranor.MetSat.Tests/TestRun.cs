@@ -45,8 +45,9 @@ namespace Dorranor.MetSat.Tests
 
             Database = DAL.Create("@MetSat");
             Database.ExecuteNonQuery(File.ReadAllText(Path.Combine(bin, "Schema.sql")));
-            // A pattern that overlaps the 0 degree one for MSG1 names.
-            Database.ExecuteNonQuery("INSERT INTO DataProducts (DataProductId, Name, Match) VALUES ('TEST_OVERLAP', 'Overlap', '^H-000-MSG1__')");
+            // A pattern that overlaps the 0 degree one for MSG1 names, and for any name dated 2099
+            // that is not trimmed.
+            Database.ExecuteNonQuery("INSERT INTO DataProducts (DataProductId, Name, Match) VALUES ('TEST_OVERLAP', 'Overlap', '^H-000-MSG1__|-2099')");
         }
 
         public static void Reset()
