@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 
 namespace Dorranor.Io
@@ -18,11 +17,10 @@ namespace Dorranor.Io
                 string contents = Path.Combine(tempDirectory.Path, "contents");
                 Archive.Extract(path, contents);
 
-                List<string> entries = new List<string>(Directory.GetFileSystemEntries(contents));
                 string packed = Path.Combine(tempDirectory.Path, "packed.7z");
 
                 string arguments = "a -t7z -mx=9 -y " + Archive.Quote(packed);
-                foreach (string entry in entries)
+                foreach (string entry in Directory.GetFileSystemEntries(contents))
                     arguments += " " + Archive.Quote(entry);
 
                 Archive.SevenZip(arguments);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
+using System.Linq;
 using Dorranor.Drawing;
 using Dorranor.Io;
 
@@ -131,11 +132,8 @@ namespace Dorranor.Printing
         /// </summary>
         internal void Render(Graphics graphics, float pixelsPerMillimetre)
         {
-            List<Item> items = new List<Item>(_Items);
-            // A stable order: by layer, then as added.
-            items.Sort((a, b) => a.Layer != b.Layer ? a.Layer.CompareTo(b.Layer) : _Items.IndexOf(a).CompareTo(_Items.IndexOf(b)));
-
-            foreach (Item item in items)
+            // OrderBy is stable: by layer, then as added.
+            foreach (Item item in _Items.OrderBy(i => i.Layer))
                 item.Draw(graphics, pixelsPerMillimetre);
         }
 
