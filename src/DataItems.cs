@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Drawing;
 using System.Web;
@@ -61,6 +62,9 @@ namespace Dorranor.MetSat
             dataItemsRow.CaptureTime = captureTime;
             dataItemsRow.Name = dataItemName;
 
+            // Store files already moved, with the temp path each came from.
+            Dictionary<String, String> movedFiles = new Dictionary<String, String>();
+
             DAL.Begin();
             try
             {
@@ -70,7 +74,7 @@ namespace Dorranor.MetSat
                 {
                     // MakeFileRow stored "tempPath@name". After this, the Filename column holds
                     // only the name.
-                    String[] parts = ((String)filesRow["Filename"]).Split('@');
+                    String[] parts = ((String)filesRow["Filename"]).Split(new char[] { '@' }, 2);
                     String sourcePath = parts[0];
 
                     // This overwrite happens inside the transaction. A later retry with the same
@@ -81,9 +85,9 @@ namespace Dorranor.MetSat
 
                     String targetPath = FileStore.FilePath(filesRow.DataItemFileId, FileStoreRoot, filesRow.StoreExtention, true);
 
-                    // File moves are not undone by a rollback, so files already moved stay in the
-                    // store if a later insert fails.
+                    // File moves are not undone by a rollback, so the catch moves them back.
                     File.Move(sourcePath, targetPath);
+                    movedFiles.Add(targetPath, sourcePath);
                 }
 
 
@@ -94,6 +98,8 @@ namespace Dorranor.MetSat
             catch
             {
                 DAL.Rollback();
+                foreach (KeyValuePair<String, String> movedFile in movedFiles)
+                    File.Move(movedFile.Key, movedFile.Value);
                 throw;
             }
 

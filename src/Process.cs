@@ -220,7 +220,7 @@ namespace Dorranor.MetSat
             {
                 foreach (long dataItemId in ids)
                 {
-                    int id = (int)dataItemId;
+                    long id = dataItemId;
                     // Child file rows are deleted before their item row.
                     _Database.ExecuteNonQuery("DELETE FROM DataItemFiles WHERE DataItemId = " + id.ToString());
                     _Database.ExecuteNonQuery("DELETE FROM DataItems WHERE DataItemId = " + id.ToString());

@@ -385,9 +385,10 @@ namespace Dorranor.MetSat
 			foreach (int spectraChannelId in uniqueChannels)
 			{
 				rows = groupTable.Select("Spectral_Channel_ID = " + spectraChannelId.ToString());
+				int plannedStartSegmSeqNo = (ushort)rows[0]["Planned_Start_Segm_Seq_No"];
 				int plannedEndSegmSeqNo = (ushort)rows[0]["Planned_End_Segm_Seq_No"];
 
-				if (rows.Length != plannedEndSegmSeqNo)
+				if (rows.Length != plannedEndSegmSeqNo - plannedStartSegmSeqNo + 1)
 					return false;
 			}
 
@@ -589,7 +590,7 @@ namespace Dorranor.MetSat
 				{
 					// Only load sequence one as this is a hireso mask item
 					int sequenceInt = 0;
-					if (sequence[0] == '0')
+					if (sequence.Length > 0 && sequence[0] == '0')
 						sequenceInt = int.Parse(sequence);
 
 					if (sequenceInt > 0)
@@ -666,6 +667,13 @@ namespace Dorranor.MetSat
 					catch (Exception ex)
 					{
 						Log.Warning("MetSat XRIT Processing GRIB data: " + layerName, new object[] { ex });
+
+						// No image row for an image that was not written
+						if (fileRow.DataItemFileTypeId == "CH")
+						{
+							dataItemFilesDataTable.Rows.Remove(fileRow);
+							File.Delete(splitFilename[0]);
+						}
 					}
 
 					// Save the data item
@@ -695,7 +703,7 @@ namespace Dorranor.MetSat
 				{
 					// Only load sequence one as this is a hireso mask item
 					int sequenceInt = 0;
-					if (sequence[0] == '0')
+					if (sequence.Length > 0 && sequence[0] == '0')
 						sequenceInt = int.Parse(sequence);
 
 					if (sequenceInt > 0)
@@ -778,11 +786,9 @@ namespace Dorranor.MetSat
 					int value = xritValues[linearIndex];
 
 					if (scale != 1)
-					{
 						value = (int)Math.Round(value * scale, 0);
-						if (value > 255)
-							value = 255;
-					}
+					if (value > 255)
+						value = 255;
 
 					bitmapData[target] = (byte)value;
 				}

@@ -41,6 +41,11 @@ namespace Dorranor.MetSat.Tests
             string png = Path.Combine(TestRun.Root, "segment.png");
             XRIT.Write(XRIT.LoadFile(Directory.GetFiles(folder, "*-000002___-*").Single()), png, 300);
             Assert.Equal(245, TestRun.Indexes(png)[0]);
+
+            // Segment 3 holds 300 and up: drawn at scale 1, they stay white.
+            Make.Segment(TestRun.Root, "MSG4", "MSG4", "IR_108", 3, 4, Time);
+            XRIT.Write(XRIT.LoadFile(Directory.GetFiles(TestRun.Root, "*-000003___-*").Single()), png, 300);
+            Assert.Equal(255, TestRun.Indexes(png)[0]);
         }
 
         [Fact]
@@ -100,8 +105,10 @@ namespace Dorranor.MetSat.Tests
         public void ClearStore_DeletesOlderItemsWithFilesAndThumbnailsOnly()
         {
             ThumbNails thumbNails = new ThumbNails("MetSat.Thumbs");
-            TestRun.Item("EO_EUM_DAT_MSG_CLM", DateTime.Today.AddDays(-6), "SA", "", null, "CH", "CLM", 10);
-            TestRun.Item("EO_EUM_DAT_MSG_CLM", DateTime.Today.AddDays(-4), "CH", "CLM", 10);
+            long old = TestRun.Item("EO_EUM_DAT_MSG_CLM", DateTime.Today.AddDays(-6), "SA", "", null, "CH", "CLM", 10);
+            long kept = TestRun.Item("EO_EUM_DAT_MSG_CLM", DateTime.Today.AddDays(-4), "CH", "CLM", 10);
+            // An id past 32 bits whose low half is the kept item's.
+            TestRun.Database.ExecuteNonQuery("UPDATE DataItems SET DataItemId = @N WHERE DataItemId = @O; UPDATE DataItemFiles SET DataItemId = @N WHERE DataItemId = @O", kept + (1L << 32), old);
             DataTable files = TestRun.Database.Select("SELECT DataItemFileId, StoreExtention FROM DataItemFiles ORDER BY DataItemFileId");
             string[] paths = files.Rows.Cast<DataRow>().Select(r => FileStore.FilePath((long)r[0], TestRun.Store, (string)r[1], false)).ToArray();
             string[] thumbs = paths.Select(p => thumbNails.WebAndFilePath(p, p.EndsWith(".png"))[1]).ToArray();

@@ -34,6 +34,8 @@ namespace Dorranor.MetSat.Tests
             for (int k = 1; k <= 4; k++)
                 Make.Segment(folder, "MSG4", "MSG4", "IR_108", k, 4, Time);
             Make.Epilogue(folder, "MSG4", "MSG4", Time);
+            string blank = Make.Name("H", "MSG4", "MSG4", "", "", Time);
+            File.WriteAllBytes(Path.Combine(folder, blank), Make.Xrit(128, new byte[] { 1 }, 8, Make.Header(4, blank)));
             Make.Segment(folder, "MSG4", "MSG4", "IR_108", 1, 4, Time.AddMinutes(15));
             Make.Segment(folder, "MSG4", "MSG4", "IR_108", 2, 4, Time.AddMinutes(15));
             TestRun.Folder("NOT_A_PRODUCT");
@@ -50,7 +52,7 @@ namespace Dorranor.MetSat.Tests
             using (TempDirectory temp = new TempDirectory())
             {
                 Archive.Extract(StorePath(files.Rows[0]), temp.Path);
-                Assert.Equal(5, Directory.GetFiles(Directory.GetDirectories(temp.Path).Single()).Length);
+                Assert.Equal(6, Directory.GetFiles(Directory.GetDirectories(temp.Path).Single()).Length);
             }
 
             // Sample (x, y) of segment k is 100 k + 10 y + x, times the IR_108 brightness 0.3, turned
@@ -84,6 +86,9 @@ namespace Dorranor.MetSat.Tests
                     File.WriteAllBytes(Path.Combine(folder, name), Make.Xrit(0, parts[k - 1], parts[k - 1].Length * 8L,
                         Make.Header(4, name), Make.Header(128, (ushort)324, (byte)0, (ushort)k, (ushort)1, (ushort)2, (byte)0)));
                 }
+            // A file of the group whose sequence field is all underscores.
+            string blank = Make.Name("L", "MSG4", "MPEF", "CLMK", "", Time);
+            File.WriteAllBytes(Path.Combine(folder, blank), Make.Xrit(0, new byte[] { 1 }, 8, Make.Header(4, blank)));
 
             Process.ProcessReadyDirectory();
 
@@ -95,6 +100,28 @@ namespace Dorranor.MetSat.Tests
             // Value v shows as 3 - v, the image turned half round.
             Assert.Equal(new byte[] { 0, 1, 2, 3 }, pixels.Skip(pixels.Length - 4).ToArray());
             Assert.Single(Directory.GetFiles(folder));
+        }
+
+        [Fact]
+        public void SaveDataItem_MovesStoredFilesBackWhenALaterFileFails()
+        {
+            DataItems dataItems = new DataItems();
+            Schema.DataItemFilesDataTable filesTable = dataItems.MakeFilesTable();
+            string moved = ((string)dataItems.MakeFileRow(filesTable, "SA", "a.bin", "")["Filename"]).Split('@')[0];
+            File.WriteAllText(moved, "source");
+            // The second file was never written, so its move fails.
+            dataItems.MakeFileRow(filesTable, "CH", "b.png", "");
+
+            Assert.Throws<FileNotFoundException>(() => dataItems.SaveDataItem(filesTable, "MSG4", "EO_EUM_DAT_MSG_CLM", Time, "Item"));
+
+            Assert.True(File.Exists(moved));
+            Assert.Equal(0, TestRun.Count("SELECT COUNT(*) FROM DataItemFiles"));
+
+            // The next item gets the same ids, and its file moves in.
+            filesTable = dataItems.MakeFilesTable();
+            File.WriteAllText(((string)dataItems.MakeFileRow(filesTable, "SA", "a.bin", "")["Filename"]).Split('@')[0], "source");
+            dataItems.SaveDataItem(filesTable, "MSG4", "EO_EUM_DAT_MSG_CLM", Time, "Item");
+            Assert.True(File.Exists(StorePath(Files("EO_EUM_DAT_MSG_CLM").Rows[0])));
         }
 
         [Fact]
@@ -159,21 +186,22 @@ namespace Dorranor.MetSat.Tests
             DataTable table = new DataTable();
             table.Columns.Add("FileTypeCode", typeof(byte));
             table.Columns.Add("Spectral_Channel_ID", typeof(byte));
+            table.Columns.Add("Planned_Start_Segm_Seq_No", typeof(ushort));
             table.Columns.Add("Planned_End_Segm_Seq_No", typeof(ushort));
-            table.Rows.Add((byte)0, (byte)9, (ushort)2);
-            table.Rows.Add((byte)0, (byte)5, (ushort)2);
-            table.Rows.Add((byte)0, (byte)5, (ushort)2);
+            table.Rows.Add((byte)0, (byte)9, (ushort)1, (ushort)2);
+            table.Rows.Add((byte)0, (byte)5, (ushort)1, (ushort)2);
+            table.Rows.Add((byte)0, (byte)5, (ushort)1, (ushort)2);
 
             Assert.False(XRIT.IsComplete(table));
 
-            table.Rows.Add((byte)0, (byte)9, (ushort)2);
+            table.Rows.Add((byte)0, (byte)9, (ushort)1, (ushort)2);
             Assert.True(XRIT.IsComplete(table));
 
             table.Rows[3].Delete();
-            table.Rows.Add((byte)129, DBNull.Value, DBNull.Value);
+            table.Rows.Add((byte)129, DBNull.Value, DBNull.Value, DBNull.Value);
             Assert.True(XRIT.IsComplete(table));
 
-            table.Rows.Add((byte)129, DBNull.Value, DBNull.Value);
+            table.Rows.Add((byte)129, DBNull.Value, DBNull.Value, DBNull.Value);
             Assert.Throws<ApplicationException>(() => XRIT.IsComplete(table));
         }
 
