@@ -18,7 +18,7 @@ namespace Dorranor.MetSat
 
         private static DataColumn Key(DataTable table, string name)
         {
-            DataColumn column = table.Columns.Add(name, typeof(Int32));
+            DataColumn column = table.Columns.Add(name, typeof(Int64));
             column.AutoIncrement = true;
             column.AutoIncrementSeed = -1;
             column.AutoIncrementStep = -1;
@@ -74,7 +74,7 @@ namespace Dorranor.MetSat
         {
             internal DataItemsRow(DataRowBuilder builder) : base(builder) { }
 
-            public Int32 DataItemId { get { return (Int32)this["DataItemId"]; } set { this["DataItemId"] = value; } }
+            public Int64 DataItemId { get { return (Int64)this["DataItemId"]; } set { this["DataItemId"] = value; } }
             public String ImportSourceId { get { return (String)this["ImportSourceId"]; } set { this["ImportSourceId"] = value; } }
             public String SatIntdesId { get { return (String)this["SatIntdesId"]; } set { this["SatIntdesId"] = value; } }
             public String DataProductId { get { return (String)this["DataProductId"]; } set { this["DataProductId"] = value; } }
@@ -87,7 +87,7 @@ namespace Dorranor.MetSat
             public DataItemFilesDataTable() : base("DataItemFiles")
             {
                 DataItemFileIdColumn = Key(this, "DataItemFileId");
-                DataItemIdColumn = Columns.Add("DataItemId", typeof(Int32));
+                DataItemIdColumn = Columns.Add("DataItemId", typeof(Int64));
                 DataItemIdColumn.AllowDBNull = false;
                 Columns.Add("DataItemFileTypeId", typeof(String));
                 Columns.Add("Filename", typeof(String));
@@ -114,8 +114,8 @@ namespace Dorranor.MetSat
         {
             internal DataItemFilesRow(DataRowBuilder builder) : base(builder) { }
 
-            public Int32 DataItemFileId { get { return (Int32)this["DataItemFileId"]; } set { this["DataItemFileId"] = value; } }
-            public Int32 DataItemId { get { return (Int32)this["DataItemId"]; } set { this["DataItemId"] = value; } }
+            public Int64 DataItemFileId { get { return (Int64)this["DataItemFileId"]; } set { this["DataItemFileId"] = value; } }
+            public Int64 DataItemId { get { return (Int64)this["DataItemId"]; } set { this["DataItemId"] = value; } }
             public String DataItemFileTypeId { get { return (String)this["DataItemFileTypeId"]; } set { this["DataItemFileTypeId"] = value; } }
             public String Filename { get { return (String)this["Filename"]; } set { this["Filename"] = value; } }
             public String CheckSum { get { return (String)this["CheckSum"]; } set { this["CheckSum"] = value; } }

@@ -90,7 +90,7 @@ namespace Dorranor.MetSat.Tests
 
             DataSet result = View.Query("EO_EUM_DAT_MSG_CLM", day, day.AddDays(1));
 
-            Assert.Equal(new object[] { (int)inRange }, result.Tables[0].Rows.Cast<DataRow>().Select(r => r["DataItemId"]));
+            Assert.Equal(new object[] { inRange }, result.Tables[0].Rows.Cast<DataRow>().Select(r => r["DataItemId"]));
             DataRow[] files = result.Tables[1].Rows.Cast<DataRow>().ToArray();
             Assert.Equal(2, files.Length);
             Assert.Equal("", files[0]["Thumb"]);

@@ -105,6 +105,8 @@ namespace Dorranor.MetSat.Tests
         [Fact]
         public void SaveDataItem_MovesStoredFilesBackWhenALaterFileFails()
         {
+            // Ids past 32 bits.
+            TestRun.Database.ExecuteNonQuery("INSERT INTO sqlite_sequence VALUES ('DataItems', 4294967296), ('DataItemFiles', 4294967296)");
             DataItems dataItems = new DataItems();
             Schema.DataItemFilesDataTable filesTable = dataItems.MakeFilesTable();
             string moved = ((string)dataItems.MakeFileRow(filesTable, "SA", "a.bin", "")["Filename"]).Split('@')[0];

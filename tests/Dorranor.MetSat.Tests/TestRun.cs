@@ -54,6 +54,7 @@ namespace Dorranor.MetSat.Tests
         {
             Database.ExecuteNonQuery("DELETE FROM DataItemFiles");
             Database.ExecuteNonQuery("DELETE FROM DataItems");
+            Database.ExecuteNonQuery("DELETE FROM sqlite_sequence");
             foreach (string folder in new[] { Ready, Store, Thumbs, Web })
             {
                 if (Directory.Exists(folder))
