@@ -68,7 +68,7 @@ namespace Dorranor.MetSat
             DAL.Begin();
             try
             {
-                dataItemsRow.DataItemId = (Int64)DAL.Insert(Insert_DataItems, dataItemsRow);
+                dataItemsRow.DataItemId = DAL.Insert(Insert_DataItems, dataItemsRow);
 
                 foreach (Schema.DataItemFilesRow filesRow in filesTable.Rows)
                 {
@@ -81,7 +81,7 @@ namespace Dorranor.MetSat
                     // table would find no '@' and fail.
                     filesRow["Filename"] = parts[1];
                     filesRow.DataItemId = dataItemsRow.DataItemId;
-                    filesRow.DataItemFileId = (Int64)DAL.Insert(Insert_DataItemFiles, filesRow);
+                    filesRow.DataItemFileId = DAL.Insert(Insert_DataItemFiles, filesRow);
 
                     String targetPath = FileStore.FilePath(filesRow.DataItemFileId, FileStoreRoot, filesRow.StoreExtention, true);
 
