@@ -24,16 +24,16 @@ namespace Dorranor.MetSat
         /// </summary>
         public static DataTable ProductImagesTable(string product, string targetExtention, int maxCount, int maxTargetCount)
         {
-            string thumb480Ext = ".thumb960.jpg";
+            string thumb960Ext = ".thumb960.jpg";
 
-            string[] files = GetDescendingFilenames(product, "*" + thumb480Ext, maxCount);
+            string[] files = GetDescendingFilenames(product, "*" + thumb960Ext, maxCount);
 
             // A two-line header: column names, then column types.
             DataTable table = TextTable.ReadText(new string[] { "Thumb960\tThumb480\tTarget\tTitle", "String\t\tString\t\tString\tString" });
 
             foreach (string file in files)
             {
-                string targetPrefix = file.Substring(0, file.Length - thumb480Ext.Length);
+                string targetPrefix = file.Substring(0, file.Length - thumb960Ext.Length);
                 string targetPath = targetPrefix + targetExtention;
                 string thumb480 = targetPrefix + ".thumb480.jpg";
                 string thumb960 = targetPrefix + ".thumb960.jpg";
