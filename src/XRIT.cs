@@ -619,12 +619,12 @@ namespace Dorranor.MetSat
 				// Main data info
 				string satIntDesId = (string)dataItemRow["SatIntDesId"];
 				DateTime sensingTime = (DateTime)dataItemRow["SensingTime"];
-				string dataItemId = "SatId - SEVIRI - " + Text.TimeStamp(sensingTime);
+				string dataItemName = "SatId - SEVIRI - " + Text.TimeStamp(sensingTime);
 
 				using (TempDirectory tempDirectory = new TempDirectory())
 				{
 					// Copy source XRIT files into output folder
-					string sourceArchiveDirectory = dataItemId + "-SourceArchive";
+					string sourceArchiveDirectory = dataItemName + "-SourceArchive";
 					string sourceArchivePath = tempDirectory + @"\" + sourceArchiveDirectory;
 					Directory.CreateDirectory(sourceArchivePath);
 
@@ -638,7 +638,7 @@ namespace Dorranor.MetSat
 
 					// Join the segment data into one GRIB message
 					string layer = "CLM";
-					string layerName = dataItemId + "-" + layer;
+					string layerName = dataItemName + "-" + layer;
 
 					byte[] allData = new byte[allFilesSize];
 					int offset = 0;
@@ -677,7 +677,7 @@ namespace Dorranor.MetSat
 					}
 
 					// Save the data item
-					dataItems.SaveDataItem(dataItemFilesDataTable, satIntDesId, dataProductId, sensingTime, dataItemId);
+					dataItems.SaveDataItem(dataItemFilesDataTable, satIntDesId, dataProductId, sensingTime, dataItemName);
 				}
 			}
 
@@ -733,12 +733,12 @@ namespace Dorranor.MetSat
 				// Main data info
 				string satIntDesId = (string)firstRow["SatIntDesId"];
 				DateTime sensingTime = (DateTime)firstRow["SensingTime"];
-				string dataItemId = "SatId - SEVIRI - " + Text.TimeStamp(sensingTime);
+				string dataItemName = "SatId - SEVIRI - " + Text.TimeStamp(sensingTime);
 
 				using (TempDirectory tempDirectory = new TempDirectory())
 				{
 					// Copy source XRIT files into output folder
-					string sourceArchiveDirectory = dataItemId + "-SourceArchive";
+					string sourceArchiveDirectory = dataItemName + "-SourceArchive";
 					string sourceArchivePath = tempDirectory + @"\" + sourceArchiveDirectory;
 					Directory.CreateDirectory(sourceArchivePath);
 
@@ -750,10 +750,10 @@ namespace Dorranor.MetSat
 					Archive.Create(splitFilename[0], sourceArchivePath, true);
 
 					// Output channel images
-					OutputChannelBitmaps(channelFiles, dataItemId + "-Channel", dataItems, filesTable, dataProductId);
+					OutputChannelBitmaps(channelFiles, dataItemName + "-Channel", dataItems, filesTable, dataProductId);
 
 					// Save the data item
-					dataItems.SaveDataItem(filesTable, satIntDesId, dataProductId, sensingTime, dataItemId);
+					dataItems.SaveDataItem(filesTable, satIntDesId, dataProductId, sensingTime, dataItemName);
 				}
 			}
 
