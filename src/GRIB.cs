@@ -50,7 +50,7 @@ namespace Dorranor.MetSat
 
         public void Load(Stream stream)
         {
-            byte[] l;
+            byte[] section;
 
             using (BinaryReader reader = new BinaryReader(stream))
             {
@@ -100,21 +100,21 @@ namespace Dorranor.MetSat
                 //
                 // Product Definition
                 //
-                l = ReadSection(reader, 4, "Product Definition");
+                section = ReadSection(reader, 4, "Product Definition");
 
-                NumberOfCoordinateValues = BinaryIO.ReadUInt16(l, 5, Endian);
-                ProductDefinitionTemplateNumber = BinaryIO.ReadUInt16(l, 7, Endian);
+                NumberOfCoordinateValues = BinaryIO.ReadUInt16(section, 5, Endian);
+                ProductDefinitionTemplateNumber = BinaryIO.ReadUInt16(section, 7, Endian);
 
                 //
                 // Data Representation
                 //
-                l = ReadSection(reader, 5, "Data Representation");
+                section = ReadSection(reader, 5, "Data Representation");
 
-                NumberOfDataPoints = BinaryIO.ReadUInt32(l, 5, Endian);
-                DataRepresentationTemplateNumber = BinaryIO.ReadUInt16(l, 9, Endian);
+                NumberOfDataPoints = BinaryIO.ReadUInt32(section, 5, Endian);
+                DataRepresentationTemplateNumber = BinaryIO.ReadUInt16(section, 9, Endian);
 
                 // Bit-Map
-                l = ReadSection(reader, 6, "Bit-Map");
+                section = ReadSection(reader, 6, "Bit-Map");
 
                 UInt32 dataSectionLength = BinaryIO.ReadUInt32(reader, Endian);
                 Byte dataSectionNumber = reader.ReadByte();
