@@ -90,11 +90,9 @@ namespace Dorranor.MetSat
                     sectionNumber = reader.ReadByte();
                 }
 
-                UInt32 sectionLength = gridDescLength;
-
                 if (sectionNumber != 3) throw new ApplicationException("Not GRIB Grid Definition Section");
 
-                reader.ReadBytes((Int32)sectionLength - 5);
+                reader.ReadBytes((Int32)gridDescLength - 5);
 
 
                 //
