@@ -218,9 +218,8 @@ namespace Dorranor.MetSat
             _Database.Begin();
             try
             {
-                foreach (long dataItemId in ids)
+                foreach (long id in ids)
                 {
-                    long id = dataItemId;
                     // Child file rows are deleted before their item row.
                     _Database.ExecuteNonQuery("DELETE FROM DataItemFiles WHERE DataItemId = " + id.ToString());
                     _Database.ExecuteNonQuery("DELETE FROM DataItems WHERE DataItemId = " + id.ToString());

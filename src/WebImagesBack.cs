@@ -653,7 +653,7 @@ namespace Dorranor.MetSat
             DataColumn[] dataColumns = new DataColumn[keyColumnNames.Length];
             for (int i = 0; i < keyColumnNames.Length; ++i)
             {
-                dataColumns[i] = (DataColumn)newTable.Columns[keyColumnNames[i]];
+                dataColumns[i] = newTable.Columns[keyColumnNames[i]];
             }
 
             newTable.PrimaryKey = dataColumns;

@@ -1015,7 +1015,7 @@ namespace Dorranor.MetSat
 					long streamRemaining = binaryReader.BaseStream.Length - binaryReader.BaseStream.Position;
 					if (streamRemaining < 0)
 						streamRemaining = 0;
-					int dataBytesToRead = (int)Math.Min(dataBytesInField, (ulong)Math.Min(streamRemaining, (long)int.MaxValue));
+					int dataBytesToRead = (int)Math.Min(dataBytesInField, (ulong)Math.Min(streamRemaining, int.MaxValue));
 					xritFile.Data = binaryReader.ReadBytes(dataBytesToRead);
 
 					if (binaryReader.BaseStream.Position != binaryReader.BaseStream.Length)
