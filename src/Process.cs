@@ -35,34 +35,34 @@ namespace Dorranor.MetSat
         /// </summary>
         public static void ProcessReadyDirectory()
         {
-            Dictionary<String, String[]> rorster = new Dictionary<string, string[]>();
+            Dictionary<String, String[]> roster = new Dictionary<string, string[]>();
 
             //
             // Product Roster
             //
 
-            rorster.Add("EO_EUM_DAT_MSG_LRSEVIRI", new string[] { "Dorranor.MetSat", "Dorranor.MetSat.XRIT", "Run" });
+            roster.Add("EO_EUM_DAT_MSG_LRSEVIRI", new string[] { "Dorranor.MetSat", "Dorranor.MetSat.XRIT", "Run" });
 
             // High Resolution Level 1 Earth Imagery
-            rorster.Add("EO_EUM_DAT_MSG_HRSEVIRI", new string[] { "Dorranor.MetSat", "Dorranor.MetSat.XRIT", "Run" });
-            rorster.Add("EO_EUM_DAT_MSG_HRSEVIRI-IODC", new string[] { "Dorranor.MetSat", "Dorranor.MetSat.XRIT", "Run" });
+            roster.Add("EO_EUM_DAT_MSG_HRSEVIRI", new string[] { "Dorranor.MetSat", "Dorranor.MetSat.XRIT", "Run" });
+            roster.Add("EO_EUM_DAT_MSG_HRSEVIRI-IODC", new string[] { "Dorranor.MetSat", "Dorranor.MetSat.XRIT", "Run" });
 
             // EARS-AVHRR
-            rorster.Add("EO_EUM_DAT_MULT_EARS-AVHRR", new string[] { "Dorranor.MetSat", "Dorranor.MetSat.AVHRR", "Run" });
+            roster.Add("EO_EUM_DAT_MULT_EARS-AVHRR", new string[] { "Dorranor.MetSat", "Dorranor.MetSat.AVHRR", "Run" });
 
             // Cloud Mask High Resolution, Level 1 Earth Imagery
-            rorster.Add("EO_EUM_DAT_MSG_CLM", new string[] { "Dorranor.MetSat", "Dorranor.MetSat.XRIT", "Run" });
-            rorster.Add("EO_EUM_DAT_MSG_CLM-IODC", new string[] { "Dorranor.MetSat", "Dorranor.MetSat.XRIT", "Run" });
+            roster.Add("EO_EUM_DAT_MSG_CLM", new string[] { "Dorranor.MetSat", "Dorranor.MetSat.XRIT", "Run" });
+            roster.Add("EO_EUM_DAT_MSG_CLM-IODC", new string[] { "Dorranor.MetSat", "Dorranor.MetSat.XRIT", "Run" });
 
-            List<String> unkownNames = new List<string>();
+            List<String> unknownNames = new List<string>();
 
             foreach (String directory in Directory.GetDirectories(_ReadyDirectory))
             {
                 String name = Path.GetFileName(directory);
 
-                if (rorster.ContainsKey(name))
+                if (roster.ContainsKey(name))
                 {
-                    String[] target = rorster[name];
+                    String[] target = roster[name];
 
                     try
                     {
@@ -77,13 +77,13 @@ namespace Dorranor.MetSat
                 }
                 else
                 {
-                    unkownNames.Add(name);
+                    unknownNames.Add(name);
                 }
             }
 
-            if (unkownNames.Count > 0)
+            if (unknownNames.Count > 0)
             {
-                Log.Warning("MetSat.Process; Unknown product directories:\t", new Object[] { unkownNames.ToArray() });
+                Log.Warning("MetSat.Process; Unknown product directories:\t", new Object[] { unknownNames.ToArray() });
             }
         }
 
