@@ -247,7 +247,7 @@ namespace Dorranor.MetSat
                 //
                 {
                     String name = dataItemName + "-Channel";
-                    OuputChannels(data, name, dataItems, filesTable);
+                    OutputChannels(data, name, dataItems, filesTable);
                 }
 
                 //
@@ -353,18 +353,18 @@ namespace Dorranor.MetSat
             // rounds to 255.
             double multiplier = 255 / (linearResponse * frameMultiplier);
 
-            int chennels = 5;
+            int channels = 5;
             int width = 2048;
 
             for (int x = 0; x < width; x++)
             {
-                for (int c = 0; c < chennels; c++)
+                for (int c = 0; c < channels; c++)
                 {
                     byte[] theData = data[c];
 
                     int targetIndex = (line * width) + x + offset;
 
-                    double value = ReadShort(frame, (750 + 1) + c + (x * chennels));
+                    double value = ReadShort(frame, (750 + 1) + c + (x * channels));
                     value *= multiplier;
                     value = Math.Round(value, 0);
 
@@ -388,7 +388,7 @@ namespace Dorranor.MetSat
             return BitConverter.ToInt16(new byte[] { frame[o + 1], frame[o + 0] }, 0);
         }
 
-        static void OuputChannels(byte[][] data, String name, DataItems dataItems, Schema.DataItemFilesDataTable filesTable)
+        static void OutputChannels(byte[][] data, String name, DataItems dataItems, Schema.DataItemFilesDataTable filesTable)
         {
             for (int c = 0; c < data.Length; c++)
             {
