@@ -354,7 +354,7 @@ namespace Dorranor.MetSat
 
                         string tempFilename = targetDirectory + @"\" + filename + ".master.png";
 
-                        string pgmTemporay = targetDirectory + @"\" + filename + ".png";
+                        string pgmTemporary = targetDirectory + @"\" + filename + ".png";
 
                         string thumbTarget = targetDirectory + @"\" + filename + ".jpg";
 
@@ -382,14 +382,14 @@ namespace Dorranor.MetSat
                             {
                                 FalseColourProcess(sourceFilename, tempFilename, x, cropHrv);
 
-                                StampImage(tempFilename, pgmTemporay, _LogoFilename, text, Color.DeepSkyBlue);
+                                StampImage(tempFilename, pgmTemporary, _LogoFilename, text, Color.DeepSkyBlue);
 
-                                Size doSize = Drawing.Bitmaps.Dimensions(pgmTemporay);
-                                Drawing.Bitmaps.Resize(pgmTemporay, doSize, thumbTarget, ImageFormat.Jpeg, PixelFormat.Format24bppRgb, 300);
+                                Size doSize = Drawing.Bitmaps.Dimensions(pgmTemporary);
+                                Drawing.Bitmaps.Resize(pgmTemporary, doSize, thumbTarget, ImageFormat.Jpeg, PixelFormat.Format24bppRgb, 300);
 
                                 File.SetLastWriteTime(thumbTarget, captureHour);
 
-                                SaveTumbnailsFromBitmap(pgmTemporay, captureHour);
+                                SaveTumbnailsFromBitmap(pgmTemporary, captureHour);
 
                                 count++;
                             }
@@ -403,8 +403,8 @@ namespace Dorranor.MetSat
                             if (File.Exists(tempFilename))
                                 File.Delete(tempFilename);
 
-                            if (File.Exists(pgmTemporay))
-                                File.Delete(pgmTemporay);
+                            if (File.Exists(pgmTemporary))
+                                File.Delete(pgmTemporary);
 
                             if (_TestMode)
                                 return count;
