@@ -158,7 +158,6 @@ namespace Dorranor.MetSat
             //
             DataItems dataItems = new DataItems();
 
-            Int32 groupCount = 0;
             foreach (String groupName in groupNames)
             {
                 DataRow[] filesRows = filenameTable.Select("Group = '" + groupName + "'", "SensingTime");
@@ -168,8 +167,6 @@ namespace Dorranor.MetSat
                 LoadGroup(filesRows, productName, dataItems);
 
                 Log.Report("AVHRR " + directory + "; Group:" + groupName + ", Files:" + filesRows.Length.ToString(), new Object[] { filesRows });
-
-                groupCount++;
             }
         }
 
